@@ -1,16 +1,18 @@
+using System;
+
 namespace GalriLix
 {
     static class DorvilioConstants
     {
         /// <summary>
-        /// Every endpoint below shares this base address, so moving the server means changing each
-        /// full URL as well as this one.
+        /// Every endpoint below is built on this base address, which the DORVILIO_API_URL environment
+        /// variable sets when it is given.
         /// </summary>
-        public const string UrlVideoRestDomain = "https://vdo.videoads.example/index.php/api/";
-        public const string UrlVideoSession = "https://vdo.videoads.example/index.php/api/sessionTracker/track";
-        public const string UrlVideoRestApiRegister = "https://vdo.videoads.example/index.php/api/userInfo/register";
-        public const string UrlVideoRestSuccess = "https://vdo.videoads.example/index.php/api/videoStatus/campaign";
-        public const string UrlVideoStatusRestUrl = "https://vdo.videoads.example/index.php/api/getVideoStatus";
+        public static readonly string UrlVideoRestDomain = Environment.GetEnvironmentVariable("DORVILIO_API_URL") ?? "https://vdo.videoads.example/index.php/api/";
+        public static readonly string UrlVideoSession = UrlVideoRestDomain + "sessionTracker/track";
+        public static readonly string UrlVideoRestApiRegister = UrlVideoRestDomain + "userInfo/register";
+        public static readonly string UrlVideoRestSuccess = UrlVideoRestDomain + "videoStatus/campaign";
+        public static readonly string UrlVideoStatusRestUrl = UrlVideoRestDomain + "getVideoStatus";
 
         /// <summary>
         /// Resolution levels are ordered integers, low to high, so code can compare them

@@ -12,7 +12,7 @@ namespace GalriLix.Enums
 
     enum DownloadType
     {
-        Video,
+        Ad,
         Image
 
     }

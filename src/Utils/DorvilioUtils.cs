@@ -61,7 +61,7 @@ namespace GalriLix.Utils
             // The flag is set before the task starts, so other code sees a request in flight for
             // the whole duration of registration.
             VideoCampaignManager.I.IsNetworkTaskPending = true;
-            new GalriLix.Tasks.SendUserInfoTask("https://vdo.videoads.example/index.php/api/userInfo/register", config, onRegisterCallback).Execute();
+            new GalriLix.Tasks.SendUserInfoTask(DorvilioConstants.UrlVideoRestApiRegister, config, onRegisterCallback).Execute();
         }
 
         /// <summary>

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.ApplicationModel.Appointments;
 using Windows.Data.Json;
 using Windows.Foundation;
 using GalriLix.Utils;
 using GalriLix.Video;
-using GalriLix.Video.Actions;
 using GalriLix.Storage.Model;
 
 namespace GalriLix.Video.FollowUpActions
