@@ -56,8 +56,7 @@ namespace GalriLix.Tests
             Assert.True(VideoCampaignManager.I.IsVideoAvailable);
             var folder = (await CampaignFileUtils.GetCampaignFolderAsync("1001")).Path;
             var names = Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n => n);
-            var server = Environment.GetEnvironmentVariable("DORVILIO_API_URL").Replace("/index.php/api/", "");
-            var expected = new[] { server + "/media/blank.mp4", server + "/media/banner.png" }
+            var expected = new[] { ServerAddress + "/media/blank.mp4", ServerAddress + "/media/banner.png" }
                 .Select(url => "." + Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(url))) + Path.GetExtension(url));
             Assert.Equal(expected.OrderBy(n => n), names);
         }

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using GalriLix.Delegates;
 using GalriLix.Video;
 using Stubs;
 using Xunit;
@@ -24,6 +25,9 @@ namespace GalriLix.Tests
 
         public static readonly string DefaultCampaign = File.ReadAllText(AdServer.DefaultCampaignFile);
 
+        /// <summary>What VideoCampaignDelegate told the host app, in order.</summary>
+        public static readonly List<string> Events = new List<string>();
+
         [ModuleInitializer]
         internal static void StartServer()
         {
@@ -35,6 +39,15 @@ namespace GalriLix.Tests
             Environment.SetEnvironmentVariable("DORVILIO_API_URL", apiUrl);
             Server = new AdServer(apiUrl, DefaultCampaign);
             Server.Start();
+            VideoCampaignDelegate.VideoDisplayed += () => Events.Add("displayed");
+            VideoCampaignDelegate.VideoCompleted += () => Events.Add("completed");
+            VideoCampaignDelegate.VideoSkipped += () => Events.Add("skipped");
+            VideoCampaignDelegate.VideoClosed += back => Events.Add(back ? "closed by back" : "closed");
+        }
+
+        public static string ServerAddress
+        {
+            get { return Environment.GetEnvironmentVariable("DORVILIO_API_URL").Replace("/index.php/api/", ""); }
         }
 
         public static DorvilioConfig Config()

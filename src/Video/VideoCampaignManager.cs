@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using GalriLix.Enums;
 using GalriLix.Storage.Model;
 using GalriLix.Utils;
+using GalriLix.Video.FollowUpActions;
 using Windows.Data.Json;
 using Windows.Graphics.Display;
 using Windows.UI.Xaml;
@@ -59,6 +61,24 @@ namespace GalriLix.Video
 
             IsNetworkTaskPending = true;
             CacheCampaign(config);
+        }
+
+        /// <summary>
+        /// Plays the cached video full screen when one is available and no ad is on screen.
+        /// </summary>
+        public void PlayVideo(DorvilioConfig config)
+        {
+            if (!IsVideoAvailable || IsAdBeingDisplayed)
+            {
+                Logger.Log("no video available or an ad is on screen, not playing", "PlayVideo");
+                return;
+            }
+
+            DorvilioActionFactory.CreatePlayVideoAction(new Dictionary<string, object>
+            {
+                {"config", config},
+                {"campaign", _campaign}
+            }).Execute();
         }
 
         private async void CacheCampaign(DorvilioConfig config)

@@ -418,6 +418,9 @@ namespace Windows.UI.Xaml.Controls
             page.Frame = this;
             page.OnNavigatedTo(new NavigationEventArgs(parameter));
             if (left != null) left.RaiseLoaded(false);
+            // Media on a page that leaves the screen is released, as the renderer does.
+            var grid = left == null ? null : left.Content as Grid;
+            if (grid != null) foreach (var media in grid.Children.OfType<MediaElement>()) media.Unload();
             page.RaiseLoaded(true);
         }
     }
@@ -551,6 +554,13 @@ namespace Windows.UI.Xaml.Controls
             _start = Position;
             _clock.Reset();
             _endTimer.Change(Timeout.Infinite, Timeout.Infinite);
+        }
+
+        internal void Unload()
+        {
+            Hold();
+            _opened = false;
+            CurrentState = MediaElementState.Closed;
         }
 
         private void OnEnd()

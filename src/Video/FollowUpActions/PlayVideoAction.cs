@@ -287,20 +287,17 @@ namespace GalriLix.Video.FollowUpActions
 
         private void ConfimationHandler(IUICommand command)
         {
-            switch (command.Label)
+            // The chosen label is matched against the configured skip labels, so any wording works.
+            if (command.Label == _config.VideoSkipYesLabel)
             {
-                // Matching on the literal labels "Yes" and "No" only works when the configured
-                // skip labels are exactly those words. With any other labels neither case runs,
-                // and the video stays paused.
-                case "Yes":
-                    _mediaElement.Stop();
-                    _videoStatus = VideoStatus.StatusSkipped;
-                    VideoCampaignDelegate.InvokeVideoSkippedEvent();
-                    ClosePlayer(false);
-                    break;
-                case "No":
-                    _mediaElement.Play();
-                    break;
+                _mediaElement.Stop();
+                _videoStatus = VideoStatus.StatusSkipped;
+                VideoCampaignDelegate.InvokeVideoSkippedEvent();
+                ClosePlayer(false);
+            }
+            else if (command.Label == _config.VideoSkipNoLabel)
+            {
+                _mediaElement.Play();
             }
         }
 
