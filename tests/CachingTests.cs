@@ -27,7 +27,11 @@ namespace GalriLix.Tests
             ApplicationData.Current.LocalSettings.Values.Remove("accessKey");
             var before = Server.Requests.Count;
 
-            await CacheAsync(DefaultCampaign, Config());
+            Server.Campaign = DefaultCampaign;
+            VideoCampaignManager.I.IsVideoAvailable = false;
+            VideoCampaignManager.I.StartVideoCaching(Config());
+            VideoCampaignManager.I.StartVideoCaching(Config());
+            await WaitFor(() => VideoCampaignManager.I.IsVideoAvailable);
 
             var register = Assert.Single(RequestsSince(before, "/userInfo/register"));
             Assert.Equal("POST", register.Method);
@@ -36,9 +40,10 @@ namespace GalriLix.Tests
             Assert.Equal(DeviceInfo.GetDeviceId(), form["device_id"]);
             var signed = Encoding.UTF8.GetBytes(form["device_id"] + form["timestamp"] + "s3cret");
             Assert.Equal(Convert.ToHexStringLower(MD5.HashData(signed)), form["token"]);
+            Assert.Equal("400", form["swidth"]);
+            Assert.Equal("332", form["screen_density_x"]);
 
             Assert.True(DorvilioUtils.IsUserRegistered);
-            Assert.True(VideoCampaignManager.I.IsVideoAvailable);
             var key = DorvilioUtils.GetAccessKey();
             var status = Assert.Single(RequestsSince(before, "/getVideoStatus"));
             Assert.Equal(key, HttpUtility.ParseQueryString(status.Query)["key"]);

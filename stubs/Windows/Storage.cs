@@ -12,9 +12,9 @@ using Windows.Storage.Streams;
 
 namespace Windows.Storage
 {
-    public enum CreationCollisionOption { GenerateUniqueName, ReplaceExisting, FailIfExists, OpenIfExists }
+    public enum CreationCollisionOption { ReplaceExisting, OpenIfExists }
 
-    public enum StorageDeleteOption { Default, PermanentDelete }
+    public enum StorageDeleteOption { PermanentDelete }
 
     public enum FileAccessMode { Read, ReadWrite }
 
@@ -107,9 +107,7 @@ namespace Windows.Storage
 
         public Task<StorageFolder> CreateFolderAsync(string name, CreationCollisionOption option)
         {
-            var path = IOPath.Combine(Path, name);
-            if (option == CreationCollisionOption.ReplaceExisting && Directory.Exists(path)) Directory.Delete(path, true);
-            return Task.FromResult(new StorageFolder(Directory.CreateDirectory(path).FullName));
+            return Task.FromResult(new StorageFolder(Directory.CreateDirectory(IOPath.Combine(Path, name)).FullName));
         }
 
         public Task<StorageFile> CreateFileAsync(string name, CreationCollisionOption option)
@@ -157,7 +155,6 @@ namespace Windows.Storage
                     case ".mp4": return "video/mp4";
                     case ".3gp": return "video/3gpp";
                     case ".png": return "image/png";
-                    case ".jpg": return "image/jpeg";
                     default: return "application/octet-stream";
                 }
             }

@@ -82,7 +82,7 @@ namespace Windows.System
 
 namespace Windows.ApplicationModel.Appointments
 {
-    public enum AppointmentRecurrenceUnit { Daily, Weekly, Monthly, MonthlyOnDay, Yearly, YearlyOnDay }
+    public enum AppointmentRecurrenceUnit { Daily, Weekly, Monthly, Yearly }
 
     public sealed class AppointmentRecurrence
     {
@@ -217,7 +217,7 @@ namespace Windows.UI.Xaml.Input
 
 namespace Windows.UI.Xaml.Navigation
 {
-    public enum NavigationCacheMode { Disabled, Required, Enabled }
+    public enum NavigationCacheMode { Enabled, Disabled }
 
     public sealed class NavigationEventArgs
     {
@@ -232,7 +232,7 @@ namespace Windows.UI.Xaml.Navigation
 
 namespace Windows.UI.Xaml.Media
 {
-    public enum MediaElementState { Closed, Opening, Buffering, Playing, Paused, Stopped }
+    public enum MediaElementState { Closed, Playing, Paused, Stopped }
 
     public class ImageSource
     {
@@ -262,12 +262,6 @@ namespace Windows.UI.Xaml
 
     public sealed class ExceptionRoutedEventArgs : RoutedEventArgs
     {
-        public ExceptionRoutedEventArgs(string errorMessage)
-        {
-            ErrorMessage = errorMessage;
-        }
-
-        public string ErrorMessage { get; }
     }
 
     public struct Duration
@@ -511,7 +505,7 @@ namespace Windows.UI.Xaml.Controls
             {
                 if (duration == null)
                 {
-                    MediaFailed?.Invoke(this, new ExceptionRoutedEventArgs("no movie header in " + mimeType + " source"));
+                    MediaFailed?.Invoke(this, new ExceptionRoutedEventArgs());
                     return;
                 }
                 NaturalDuration = new Duration(duration.Value);
