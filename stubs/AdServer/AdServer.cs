@@ -16,11 +16,6 @@ namespace Stubs
         public string Path { get; init; }
         public string Query { get; init; }
         public string Body { get; init; }
-
-        public override string ToString()
-        {
-            return Method + " " + Path + Query + (Body.Length > 0 ? " [" + Body + "]" : "");
-        }
     }
 
     public sealed class AdServer : IDisposable
