@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -77,22 +78,32 @@ namespace GalriLix.Tests
         }
 
         [Fact]
-        public async Task EventAndRewardCallsCarryTheNotifyParameters()
+        public async Task EventAndRewardCallsCarryTheNotifyParametersInAnyCulture()
         {
             var config = Config();
             var campaign = new VideoCampaign(JsonObject.Parse(DefaultCampaign));
             var before = Server.Requests.Count;
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
 
-            VideoCampaignManager.I.CallVideoEventApi(VideoEvents.VideoEventImpression,
-                DorvilioUtils.NotifyServerParameters(config, campaign, VideoStatus.StatusIncomplete, 0));
-            VideoCampaignManager.I.GratifyUser(config, campaign, VideoStatus.StatusComplete, 2500);
-            await WaitFor(() => RequestsSince(before, "/videoStatus/campaign").Count == 1);
+            try
+            {
+                VideoCampaignManager.I.CallVideoEventApi(VideoEvents.VideoEventImpression,
+                    DorvilioUtils.NotifyServerParameters(config, campaign, VideoStatus.StatusIncomplete, 0));
+                VideoCampaignManager.I.GratifyUser(config, campaign, VideoStatus.StatusComplete, 2500);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            await WaitFor(() => RequestsSince(before, "/videoStatus/campaign").Count == 1
+                && RequestsSince(before, "/videoEvent/impression").Count == 1);
 
             var impression = HttpUtility.ParseQueryString(Assert.Single(RequestsSince(before, "/videoEvent/impression")).Query);
             Assert.Equal("StatusIncomplete", impression["status"]);
             var reward = HttpUtility.ParseQueryString(RequestsSince(before, "/videoStatus/campaign")[0].Query);
             Assert.Equal("StatusComplete", reward["status"]);
-            Assert.Equal(2.5.ToString(), reward["watch_time"]);
+            Assert.Equal("2.5", reward["watch_time"]);
             Assert.Equal("1001", reward["offer_id"]);
         }
 
@@ -139,11 +150,12 @@ namespace GalriLix.Tests
         }
 
         [Fact]
-        public void HashedFileNameKeepsTheUrlsExtension()
+        public void HashedFileNameKeepsOnlyTheExtensionOfTheUrlsPath()
         {
-            var hash = Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes("http://h/v.mp4")));
-            Assert.Equal("." + hash + ".mp4", CampaignFileUtils.GetHashedFileName("http://h/v.mp4"));
-            Assert.Equal("." + DorvilioUtils.CalculateMd5Hash("nodot"), CampaignFileUtils.GetHashedFileName("nodot"));
+            Func<string, string> hashed = url => "." + Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(url)));
+            Assert.Equal(hashed("http://h/v.mp4") + ".mp4", CampaignFileUtils.GetHashedFileName("http://h/v.mp4"));
+            Assert.Equal(hashed("http://h.example/b.png?v=1.2") + ".png", CampaignFileUtils.GetHashedFileName("http://h.example/b.png?v=1.2"));
+            Assert.Equal(hashed("http://h.example/banner"), CampaignFileUtils.GetHashedFileName("http://h.example/banner"));
         }
 
         [Fact]

@@ -183,7 +183,8 @@ namespace GalriLix.Utils
 
         public static String GetHashedFileName(string url)
         {
-            var extension = url.Contains(".") ? url.Substring(url.LastIndexOf(".", StringComparison.CurrentCultureIgnoreCase)) : "";
+            // Only the extension of the URL's path is kept, without its query or fragment.
+            var extension = Path.GetExtension(url.Split('?', '#')[0]);
             // The leading dot plus the MD5 of the full URL keep names filesystem-safe and the same
             // for the same URL.
             String filename = "." + DorvilioUtils.CalculateMd5Hash(url) + extension;

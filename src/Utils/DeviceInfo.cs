@@ -1,3 +1,4 @@
+using System.Globalization;
 using Windows.ApplicationModel;
 using Windows.Networking.Connectivity;
 using Windows.Security.Cryptography;
@@ -38,7 +39,7 @@ namespace GalriLix.Utils
         public static string GetAppVersion()
         {
             PackageVersion version = Package.Current.Id.Version;
-            return version.Major + "." + version.Minor + "." + version.Revision;
+            return version.Major + "." + version.Minor + "." + version.Build + "." + version.Revision;
         }
 
         public static string GetSdkVersion()
@@ -112,32 +113,29 @@ namespace GalriLix.Utils
 
         public static string GetScreenDensityX()
         {
-            // ToString uses the current culture, so a fractional value may be written with a comma
-            // as the decimal separator.
-            return _rawDpiX.ToString();
+            return _rawDpiX.ToString(CultureInfo.InvariantCulture);
         }
 
         public static string GetScreenDensityY()
         {
-            return _rawDpiY.ToString();
+            return _rawDpiY.ToString(CultureInfo.InvariantCulture);
         }
 
         public static string GetScreenWidth()
         {
-            return _width.ToString();
+            return _width.ToString(CultureInfo.InvariantCulture);
         }
 
         public static string GetScreenHeight()
         {
-            return _height.ToString();
+            return _height.ToString(CultureInfo.InvariantCulture);
         }
 
         public static string GetCarrierName()
         {
             ConnectionProfile connectionProfile = NetworkInformation.GetInternetConnectionProfile();
-            // Throws NullReferenceException when there is no internet connection profile, since no
-            // null check is made here.
-            return connectionProfile.ProfileName;
+            // No internet profile, as in airplane mode, leaves the carrier name empty.
+            return connectionProfile != null ? connectionProfile.ProfileName : "";
         }
 
         public static string GetMobileNumber()

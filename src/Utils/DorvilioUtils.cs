@@ -7,6 +7,7 @@ using Windows.Storage.Streams;
 using System.Text;
 using Windows.Security.Cryptography;
 using System.Collections.Generic;
+using System.Globalization;
 using Windows.Security.Cryptography.Core;
 using GalriLix.Storage;
 using Windows.Data.Json;
@@ -105,9 +106,8 @@ namespace GalriLix.Utils
             sb.AppendRequestParam("&campaign_id=", campaign.CampaignId);
             sb.AppendRequestParam("&offer_id=", campaign.OfferId);
             sb.AppendRequestParam("&status=", videoStatus.ToString());
-            // double.ToString uses the current culture, so on some devices 2.5 may be written as
-            // "2,5".
-            sb.AppendRequestParam("&watch_time=", watchTime.ToString());
+            // Written with a dot in any culture, so 2.5 never goes out as "2,5".
+            sb.AppendRequestParam("&watch_time=", watchTime.ToString(CultureInfo.InvariantCulture));
             sb.AppendRequestParam("&track_id=", campaign.TrackId);
             sb.AppendRequestParam("&incent=", isIncentivised);
             sb.AppendRequestParam("&sdk_version=", DeviceInfo.GetSdkVersion());

@@ -16,6 +16,7 @@ namespace Windows.ApplicationModel
     {
         public ushort Major;
         public ushort Minor;
+        public ushort Build;
         public ushort Revision;
     }
 
@@ -40,6 +41,7 @@ namespace Windows.ApplicationModel
                 {
                     Major = (ushort)version.Major,
                     Minor = (ushort)version.Minor,
+                    Build = (ushort)Math.Max(0, version.Build),
                     Revision = (ushort)Math.Max(0, version.Revision)
                 }
             };
@@ -138,11 +140,16 @@ namespace Windows.Networking.Connectivity
 
     public static class NetworkInformation
     {
+        /// <summary>A person turns the phone's airplane mode on or off.</summary>
+        public static bool AirplaneMode { get; set; }
+
         /// <summary>
-        /// The profile of this machine's first up, non-loopback network interface; null when there is none.
+        /// The profile of this machine's first up, non-loopback network interface; null when there is
+        /// none or in airplane mode.
         /// </summary>
         public static ConnectionProfile GetInternetConnectionProfile()
         {
+            if (AirplaneMode) return null;
             var nic = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n =>
                 n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback);
             if (nic == null) return null;
