@@ -11,6 +11,7 @@ using GalriLix.Video;
 using GalriLix.Video.FollowUpActions;
 using Windows.ApplicationModel.Appointments;
 using Windows.Data.Json;
+using Windows.Networking.Connectivity;
 using Windows.Phone.UI.Input;
 using Windows.System;
 using Windows.UI.Popups;
@@ -159,7 +160,7 @@ namespace GalriLix.Tests
             config.Incentivised = false;
             var frame = await PlayAsync(Campaign("2005", back: flag), config);
 
-            HardwareButtons.PressBack();
+            Assert.True(HardwareButtons.PressBack());
 
             Assert.Equal(closes, Events.Contains("closed by back"));
             if (!closes)
@@ -223,15 +224,19 @@ namespace GalriLix.Tests
         }
 
         [Fact]
-        public async Task CalendarFollowUpOffersTheAppointmentFromTheJson()
+        public async Task CalendarFollowUpOffersTheAppointmentFromTheJsonAndNoneWhenAFieldIsMissing()
         {
             var followUp = "{\"type\":\"calendar\",\"title\":\"Launch\",\"description\":\"Live show\",\"frequency\":\"WEEKLY\","
                 + "\"frequency_count\":\"2\",\"start_time\":\"2027-01-05T18:00:00+00:00\",\"end_time\":\"2027-03-02T19:00:00+00:00\"}";
             var shown = AppointmentManager.Shown.Count;
+            var frame = await PlayAsync(Campaign("2009", followUp: followUp.Replace("end_time", "until")), Config());
+            await WaitForHostPage(frame);
+
             await PlayAsync(Campaign("2009", followUp: followUp), Config());
 
             await WaitFor(() => AppointmentManager.Shown.Count == shown + 1);
 
+            Assert.Equal(shown + 1, AppointmentManager.Shown.Count);
             var appointment = AppointmentManager.Shown.Last();
             Assert.Equal("Launch", appointment.Subject);
             Assert.Equal("Live show", appointment.Details);
@@ -255,10 +260,14 @@ namespace GalriLix.Tests
             Control<Button>(frame).Tap();
         }
 
-        [Fact]
-        public async Task SkipMinusOneTurnsSkippingOff()
+        [Theory]
+        [InlineData(-1, true)]
+        [InlineData(1, false)]
+        public async Task SkippingTurnedOffByTheCampaignOrTheConfigShowsNoSkipControls(int skip, bool skipEnabled)
         {
-            var frame = await PlayAsync(Campaign("2011", skip: -1), Config());
+            var config = Config();
+            config.SkipEnabled = skipEnabled;
+            var frame = await PlayAsync(Campaign("2011", skip: skip), config);
             var skipText = Control<TextBlock>(frame);
             var skipButton = Control<Button>(frame);
 
@@ -267,6 +276,26 @@ namespace GalriLix.Tests
             Assert.Null(skipText.Text);
             Assert.Equal(Visibility.Collapsed, skipText.Visibility);
             Assert.Equal(Visibility.Collapsed, skipButton.Visibility);
+        }
+
+        [Fact]
+        public async Task WithoutANetworkProfileTheVideoStillPlaysAndReportsItsReward()
+        {
+            var before = Server.Requests.Count;
+            await PlayAsync(Campaign("2013"), Config());
+            NetworkInformation.AirplaneMode = true;
+
+            try
+            {
+                await WaitFor(() => Events.Contains("closed"));
+            }
+            finally
+            {
+                NetworkInformation.AirplaneMode = false;
+            }
+            Assert.Equal(new[] { "displayed", "completed", "closed" }, Events);
+            var reward = Assert.Single(RequestsSince(before, "/videoStatus/campaign"));
+            Assert.DoesNotContain("carrier_name", reward.Query);
         }
 
         [Fact]

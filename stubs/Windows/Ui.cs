@@ -194,16 +194,22 @@ namespace Windows.Phone.UI.Input
 {
     public sealed class BackPressedEventArgs
     {
+        public bool Handled { get; set; }
     }
 
     public static class HardwareButtons
     {
         public static event EventHandler<BackPressedEventArgs> BackPressed;
 
-        /// <summary>A person presses the phone's back key.</summary>
-        public static void PressBack()
+        /// <summary>
+        /// A person presses the phone's back key. False when the app left it unhandled, and so the
+        /// phone leaves the app.
+        /// </summary>
+        public static bool PressBack()
         {
-            CoreDispatcher.Invoke(() => BackPressed?.Invoke(null, new BackPressedEventArgs()));
+            var args = new BackPressedEventArgs();
+            CoreDispatcher.Invoke(() => BackPressed?.Invoke(null, args));
+            return args.Handled;
         }
     }
 }

@@ -97,16 +97,24 @@ namespace GalriLix.Video.FollowUpActions
                         Logger.Log("unknown frequency received for add-calendar-event: " + frequency);
                         break;
                 }
-                // A missing field comes back as an empty string, which uint.Parse and
-                // DateTimeOffset.Parse reject with an exception.
-                recurrence.Interval = uint.Parse(frequencyCount);
-                recurrence.Until = DateTimeOffset.Parse(endTime);
+                // A missing field comes back as an empty string, which does not parse, so no
+                // appointment is offered.
+                uint interval;
+                DateTimeOffset until, start;
+                if (!uint.TryParse(frequencyCount, out interval) || !DateTimeOffset.TryParse(endTime, out until)
+                    || !DateTimeOffset.TryParse(startTime, out start))
+                {
+                    Logger.Log("invalid frequency_count, start_time or end_time for add-calendar-event");
+                    return;
+                }
+                recurrence.Interval = interval;
+                recurrence.Until = until;
                 
                 var appointment = new Appointment();
                 appointment.Recurrence = recurrence;
                 appointment.Subject = title;
                 appointment.Details = description;
-                appointment.StartTime = DateTimeOffset.Parse(startTime);
+                appointment.StartTime = start;
                 
                 // Rectangle the add-appointment dialog is placed against.
                 var rect = new Rect(0, 0, 200, 200);

@@ -305,8 +305,8 @@ namespace GalriLix.Video.FollowUpActions
         {
             Logger.Log("application suspending...", "OnApplicationSuspends");
 
-            // Only a pause made here on suspend is resumed. If the user paused before suspend, the
-            // video stays paused after resume.
+            // Any video that can pause is marked to play on at resume, also one the user paused to
+            // open the click URL, so it goes on when the user comes back.
             if (_mediaElement.CanPause)
             {
                 _mediaElement.Pause();
@@ -342,12 +342,16 @@ namespace GalriLix.Video.FollowUpActions
             StatusBar statusbar = StatusBar.GetForCurrentView();
             await statusbar.ShowAsync();
             HardwareButtons.BackPressed -= OnHarwareButtonsBackPressed;
+            Application.Current.Resuming -= OnApplicationResumes;
+            Application.Current.Suspending -= OnApplicationSuspends;
             Logger.Log("dorvilio video player unloaded!", "OnUnloadedDorvilioVideoPlayer");
         }
 
         private void OnHarwareButtonsBackPressed(object sender, BackPressedEventArgs e)
         {
             Logger.Log("hardware backpress detected!", "OnHarwareButtonsBackPressed");
+            // Handled either way, so the phone neither leaves the app nor goes back a second time.
+            e.Handled = true;
             if (!IsBackPressDisabled(_campaign.BackButtonDisableFlag, _config.BackButtonDisabled))
                 ClosePlayer(true);
             else
@@ -381,8 +385,9 @@ namespace GalriLix.Video.FollowUpActions
         private void StartTimer()
         {
             if (_timer == null) return;
-            // The Tick handler is added on each start and removed on each stop, so Playing and
-            // Paused can alternate without the handler being attached more than once.
+            // The Tick handler is removed before it is added, so Playing can follow Playing or
+            // Paused without the handler being attached more than once.
+            _timer.Tick -= OnTimerTick;
             _timer.Tick += OnTimerTick;
             _timer.Start();
         }
@@ -429,9 +434,9 @@ namespace GalriLix.Video.FollowUpActions
 
         private void UpdateSkipTime()
         {
-            // With no delay left and skipping disabled, both skip controls stay hidden. Once the
+            // With skipping disabled, both skip controls stay hidden whatever the delay. Once the
             // delay runs out while skipping is enabled, the button is shown instead.
-            if (_skipEnableTime <= 0 && !_shouldSkip)
+            if (!_shouldSkip)
             {
                 _skipTextBlock.Visibility = Visibility.Collapsed;
                 _skipButton.Visibility = Visibility.Collapsed;
@@ -455,6 +460,7 @@ namespace GalriLix.Video.FollowUpActions
             // The video just shown is marked used. With auto-caching on, fetching the next one
             // starts right away.
             VideoCampaignManager.I.IsVideoAvailable = false;
+            StopTimer();
             VideoCampaignDelegate.InvokeVideoClosedEvent(backPressed);
 
             if (_config.AutoCacheVideo) VideoCampaignManager.I.StartVideoCaching(_config);
