@@ -174,17 +174,13 @@ namespace Windows.UI.ViewManagement
             return Current;
         }
 
-        public bool IsVisible { get; private set; } = true;
-
         public Task HideAsync()
         {
-            IsVisible = false;
             return Task.CompletedTask;
         }
 
         public Task ShowAsync()
         {
-            IsVisible = true;
             return Task.CompletedTask;
         }
     }
