@@ -288,7 +288,7 @@ namespace GalriLix.Utils
             // The check is case-sensitive and looks only at the end of the whole string, so ".MP4"
             // or a URL ending in a query string is rejected.
             return (!String.IsNullOrEmpty(url)) &&
-                (url.EndsWith(".3gp") || url.EndsWith(".mp4"));
+                (url.EndsWith(DorvilioConstants.Extension3Gp) || url.EndsWith(DorvilioConstants.ExtensionMp4));
         }
 
         /// <summary>
