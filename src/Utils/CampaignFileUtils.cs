@@ -187,8 +187,7 @@ namespace GalriLix.Utils
             var extension = Path.GetExtension(url.Split('?', '#')[0]);
             // The leading dot plus the MD5 of the full URL keep names filesystem-safe and the same
             // for the same URL.
-            String filename = "." + DorvilioUtils.CalculateMd5Hash(url) + extension;
-            return filename;
+            return "." + DorvilioUtils.CalculateMd5Hash(url) + extension;
         }
     }
 }

@@ -19,8 +19,7 @@ namespace GalriLix.Utils
             IBuffer id = packageSpecificToken.Id;
             var hasher = HashAlgorithmProvider.OpenAlgorithm(HashAlgorithmNames.Md5);
             var hashedMessage = hasher.HashData(id);
-            string convert1 = CryptographicBuffer.EncodeToHexString(hashedMessage);
-            return convert1;
+            return CryptographicBuffer.EncodeToHexString(hashedMessage);
         }
 
         public static string GetAppBundleName()
@@ -49,8 +48,7 @@ namespace GalriLix.Utils
                 var qualifiedName = typeof(DorvilioConfig).AssemblyQualifiedName;
                 var versionStr = qualifiedName.Split(',')[2];
                 var versionStrToks = versionStr.Split('=');
-                var version = versionStrToks[1];
-                return version;
+                return versionStrToks[1];
             }
             catch (System.Exception e)
             {

@@ -141,10 +141,8 @@ namespace GalriLix.Utils
             IBuffer hashBuffer = md5.HashData(inputBuffer);
 
             //step 2, convert byte array to hex string
-            string str = CryptographicBuffer.EncodeToHexString(hashBuffer);
-
             // Returns lowercase hex with 32 characters for a 16-byte hash.
-            return str;
+            return CryptographicBuffer.EncodeToHexString(hashBuffer);
         }
 
         /// <summary>

@@ -119,8 +119,7 @@ namespace GalriLix.Video.FollowUpActions
                 // Rectangle the add-appointment dialog is placed against.
                 var rect = new Rect(0, 0, 200, 200);
                 var appId = await AppointmentManager.ShowAddAppointmentAsync(appointment, rect);
-                var appMsg = appId;
-                Logger.Log(appMsg);
+                Logger.Log(appId);
             }
         }
 
