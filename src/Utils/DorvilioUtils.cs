@@ -156,8 +156,8 @@ namespace GalriLix.Utils
             // timestamp is sent next to it. If the two values differ, the server cannot rebuild
             // the token.
             string timeStamp = GetUnixTimestamp().ToString();
-            string tStamp = DeviceInfo.GetDeviceId() + timeStamp + config.SecurityKey;
-            string token = CalculateMd5Hash(tStamp);
+            string tokenInput = DeviceInfo.GetDeviceId() + timeStamp + config.SecurityKey;
+            string token = CalculateMd5Hash(tokenInput);
 
             Logger.Log("MD5 Token generated");
             Logger.Log("app version: " + DeviceInfo.GetAppVersion());
@@ -224,8 +224,8 @@ namespace GalriLix.Utils
             // This computes its own timestamp and token, so two calls in different seconds give
             // different tokens.
             string timeStamp = GetUnixTimestamp().ToString();
-            string tStamp = DeviceInfo.GetDeviceId() + timeStamp + config.SecurityKey;
-            string token = CalculateMd5Hash(tStamp);
+            string tokenInput = DeviceInfo.GetDeviceId() + timeStamp + config.SecurityKey;
+            string token = CalculateMd5Hash(tokenInput);
 
             Logger.Log("MD5 Token generated");
             Logger.Log("app version: " + DeviceInfo.GetAppVersion());

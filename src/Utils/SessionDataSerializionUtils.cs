@@ -143,14 +143,14 @@ namespace GalriLix.Utils
                 jo["EndTime"] = JsonValue.CreateNumberValue(session.EndTime);
                 jo["TotalVideoWatchedCount"] = JsonValue.CreateNumberValue(session.TotalVideoWatchedCount);
                 jo["TotalPointsEarned"] = JsonValue.CreateNumberValue(session.TotalPointsEarned);
-                var innerJsonArray = new JsonArray();
+                var eventCounts = new JsonArray();
                 // The array is written in index order; the reader puts each value back at the same
                 // position.
                 for (int i = 0; i < session.AllEventsCount.Length; i++)
                 {
-                    innerJsonArray.Add(JsonValue.CreateNumberValue(session.AllEventsCount[i]));
+                    eventCounts.Add(JsonValue.CreateNumberValue(session.AllEventsCount[i]));
                 }
-                jo["AllEventsCount"] = innerJsonArray;
+                jo["AllEventsCount"] = eventCounts;
             }
             catch (Exception e)
             {
@@ -176,12 +176,12 @@ namespace GalriLix.Utils
                     TotalPointsEarned = (float)jo["TotalPointsEarned"].GetNumber(),
                 };
 
-                var arrayJToken = jo["AllEventsCount"].GetArray();
+                var eventCounts = jo["AllEventsCount"].GetArray();
                 // Writes into the existing AllEventsCount array; if the JSON holds more elements
                 // than that array, the whole session becomes null.
-                for (int i = 0; i < arrayJToken.Count; i++)
+                for (int i = 0; i < eventCounts.Count; i++)
                 {
-                    sessionData.AllEventsCount[i] = (int)arrayJToken[i].GetNumber();
+                    sessionData.AllEventsCount[i] = (int)eventCounts[i].GetNumber();
                 }
 
                 return sessionData;
@@ -217,20 +217,20 @@ namespace GalriLix.Utils
                 jo["s_tvc"] = JsonValue.CreateNumberValue(session.TotalVideoWatchedCount);
                 jo["s_pe"] = JsonValue.CreateNumberValue(session.TotalPointsEarned);
 
-                // Despite the variable name, this is an object keyed "0" to "9", which requires
-                // AllEventsCount to hold at least 10 entries.
-                var innerJsonArray = new JsonObject();
-                innerJsonArray["0"] = JsonValue.CreateNumberValue(session.AllEventsCount[0]);
-                innerJsonArray["1"] = JsonValue.CreateNumberValue(session.AllEventsCount[1]);
-                innerJsonArray["2"] = JsonValue.CreateNumberValue(session.AllEventsCount[2]);
-                innerJsonArray["3"] = JsonValue.CreateNumberValue(session.AllEventsCount[3]);
-                innerJsonArray["4"] = JsonValue.CreateNumberValue(session.AllEventsCount[4]);
-                innerJsonArray["5"] = JsonValue.CreateNumberValue(session.AllEventsCount[5]);
-                innerJsonArray["6"] = JsonValue.CreateNumberValue(session.AllEventsCount[6]);
-                innerJsonArray["7"] = JsonValue.CreateNumberValue(session.AllEventsCount[7]);
-                innerJsonArray["8"] = JsonValue.CreateNumberValue(session.AllEventsCount[8]);
-                innerJsonArray["9"] = JsonValue.CreateNumberValue(session.AllEventsCount[9]);
-                jo["s_ec"] = innerJsonArray;
+                // An object keyed "0" to "9", which requires AllEventsCount to hold at least 10
+                // entries.
+                var eventCounts = new JsonObject();
+                eventCounts["0"] = JsonValue.CreateNumberValue(session.AllEventsCount[0]);
+                eventCounts["1"] = JsonValue.CreateNumberValue(session.AllEventsCount[1]);
+                eventCounts["2"] = JsonValue.CreateNumberValue(session.AllEventsCount[2]);
+                eventCounts["3"] = JsonValue.CreateNumberValue(session.AllEventsCount[3]);
+                eventCounts["4"] = JsonValue.CreateNumberValue(session.AllEventsCount[4]);
+                eventCounts["5"] = JsonValue.CreateNumberValue(session.AllEventsCount[5]);
+                eventCounts["6"] = JsonValue.CreateNumberValue(session.AllEventsCount[6]);
+                eventCounts["7"] = JsonValue.CreateNumberValue(session.AllEventsCount[7]);
+                eventCounts["8"] = JsonValue.CreateNumberValue(session.AllEventsCount[8]);
+                eventCounts["9"] = JsonValue.CreateNumberValue(session.AllEventsCount[9]);
+                jo["s_ec"] = eventCounts;
             }
             catch (Exception e)
             {
