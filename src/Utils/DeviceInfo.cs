@@ -24,7 +24,7 @@ namespace GalriLix.Utils
 
         public static string GetAppBundleName()
         {
-            Windows.ApplicationModel.Package package = Windows.ApplicationModel.Package.Current;
+            Package package = Package.Current;
             PackageId packageId = package.Id;
             return packageId.Name;
         }

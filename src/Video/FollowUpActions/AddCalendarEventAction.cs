@@ -42,12 +42,10 @@ namespace GalriLix.Video.FollowUpActions
             if (_campaign.BannerSource.HasAnyValue())
             {
                 var eventParams = new Dictionary<string, object>();
-                {
-                    eventParams["campaign"] = _campaign;
-                    // Passing this as parentAction lets the banner report clicks and closes back
-                    // to this action.
-                    eventParams["parentAction"] = this;
-                }
+                eventParams["campaign"] = _campaign;
+                // Passing this as parentAction lets the banner report clicks and closes back to
+                // this action.
+                eventParams["parentAction"] = this;
                 _followUpAction = DorvilioActionFactory.CreateShowBannerAction(eventParams);
                 if (_followUpAction != null) _followUpAction.Execute();
                 // Set even when no banner action was created, so the ad counts as displayed until
